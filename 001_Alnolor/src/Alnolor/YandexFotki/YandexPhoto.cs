@@ -97,6 +97,15 @@ namespace Alnolor.YandexFotki
 
     [XmlAttribute("cookie")]
     public string Cookie { get; set; }
+
+    /// <summary>
+    /// Set when the service wants a captcha: the image's address and the key to send with its code.
+    /// </summary>
+    [XmlAttribute("captcha")]
+    public string Captcha { get; set; }
+
+    [XmlAttribute("idkey")]
+    public string IdKey { get; set; }
   }
 
   [XmlRoot("images")]
