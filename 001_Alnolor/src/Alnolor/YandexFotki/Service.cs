@@ -69,12 +69,14 @@ namespace Alnolor.YandexFotki
     /// </summary>
     public Album[] GetAlbumsWithPhotos(CookieCollection cookies, bool hq)
     {
-      string login = Uri.EscapeDataString(GetStoredUsername(cookies));
-      Album[] albums = (Album[])Get("users/" + login + "/albums/", cookies, hq, albumsSerializer);
+      string login = GetStoredUsername(cookies);
+      string user = "users/" + Uri.EscapeDataString(login) + "/";
+      Album[] albums = (Album[])Get(user + "albums/", cookies, hq, albumsSerializer);
       foreach (Album album in albums)
       {
-        album.Author = GetStoredUsername(cookies);
-        album.Photos = ((PhotoCollection)Get("users/" + login + "/album/" + album.Id + "/", cookies, hq, photosSerializer)).Photos ?? new Photo[0];
+        album.Author = login;
+        // An empty album's <images/> leaves Photos null.
+        album.Photos = ((PhotoCollection)Get(user + "album/" + album.Id + "/", cookies, hq, photosSerializer)).Photos ?? new Photo[0];
         foreach (Photo photo in album.Photos)
           photo.ParentAlbum = album;
       }
