@@ -100,18 +100,18 @@ static class Program
 		}
 		captchaFor.Remove (login);
 		var folder = UserFolder (login);
-		if (folder == null || !File.Exists (Path.Combine (folder, "password.txt")) ||
-				File.ReadAllText (Path.Combine (folder, "password.txt")).Trim () != form["password"]) {
+		var passwordFile = folder == null ? null : Path.Combine (folder, "password.txt");
+		if (passwordFile == null || !File.Exists (passwordFile) || File.ReadAllText (passwordFile).Trim () != form["password"]) {
 			captchaFor[login] = null;
 			return new XElement ("response", new XAttribute ("status", "error"), new XAttribute ("exception", 1));
 		}
 		var session = Guid.NewGuid ().ToString ("N");
 		sessions[session] = login;
+		var cookies = new[] { "Session_id=" + session, "yandex_login=" + Uri.EscapeDataString (login) };
 		var expires = form["remember"] == "yes" ? "; expires=" + DateTime.UtcNow.AddDays (14).ToString ("R") : "";
-		response.Headers.Add ("Set-Cookie", "Session_id=" + session + "; path=/" + expires);
-		response.Headers.Add ("Set-Cookie", "yandex_login=" + Uri.EscapeDataString (login) + "; path=/" + expires);
-		return new XElement ("response", new XAttribute ("status", "ok"),
-			new XAttribute ("cookie", "Session_id=" + session + ",yandex_login=" + Uri.EscapeDataString (login)));
+		foreach (var cookie in cookies)
+			response.Headers.Add ("Set-Cookie", cookie + "; path=/" + expires);
+		return new XElement ("response", new XAttribute ("status", "ok"), new XAttribute ("cookie", string.Join (",", cookies)));
 	}
 
 	static bool SignedIn (HttpListenerRequest request, HttpListenerResponse response, string login) {
