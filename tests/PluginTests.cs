@@ -19,6 +19,8 @@ public class PluginTests
 
 	public PluginTests () {
 		TestServer.Start ();
+		// as .NET does under a debugger: a control touched off its own thread throws
+		Control.CheckForIllegalCrossThreadCalls = true;
 	}
 
 	static T Find<T> (Control parent, string name) where T : Control {
@@ -155,6 +157,7 @@ public class PluginTests
 		var result = Insert (content, dialog => {
 			var error = Find<Label> (dialog, "errorLabel");
 			var captcha = Find<PictureBox> (dialog, "codePictureBox");
+			var initButton = Find<Button> (dialog, "initButton");
 			TestServer.LastIdKey = null;
 			SignIn (dialog, "guest", "wrong");
 			WaitFor (() => error.Visible);
@@ -165,8 +168,16 @@ public class PluginTests
 			Assert.False (error.Visible);
 			Assert.Equal (new Size (120, 40), captcha.Image.Size);
 
+			// a wrong code brings a new captcha into the one already shown
+			var first = TestServer.LastIdKey;
+			Find<TextBox> (dialog, "codeTextBox").Text = "0";
+			initButton.PerformClick ();
+			WaitFor (() => initButton.Enabled);
+			Assert.False (error.Visible);
+			WaitFor (() => TestServer.LastIdKey != first);
+
 			Find<TextBox> (dialog, "codeTextBox").Text = TestServer.CaptchaCode (TestServer.LastIdKey);
-			Find<Button> (dialog, "initButton").PerformClick ();
+			initButton.PerformClick ();
 			WaitFor (() => dialog.photosView.Items.Count == 1);
 			Assert.False (captcha.Visible);
 			Find<Button> (dialog, "cancelButton").PerformClick ();

@@ -137,8 +137,9 @@ namespace Alnolor.YandexFotki
     /// </summary>
     public static string GetMd5Sum(this Stream stream)
     {
-      MD5 md5 = new MD5CryptoServiceProvider();
-      byte[] hash = md5.ComputeHash(stream);
+      byte[] hash;
+      using (MD5 md5 = new MD5CryptoServiceProvider())
+        hash = md5.ComputeHash(stream);
       StringBuilder sb = new StringBuilder();
       // Each byte becomes two uppercase hex digits, so the 16-byte MD5 gives a 32-character
       // string.

@@ -47,6 +47,11 @@ namespace Alnolor.YandexFotki.WLW {
 		/// credential edit, on a captcha request and on a SecurityException.
 		/// </summary>
 		static CookieCollection _lastCookies;
+		/// <summary>
+		/// Retries that CompletedPhotos has started since the last click; after two, a network error
+		/// is shown instead of retried.
+		/// </summary>
+		int _retries;
 		public ListView photosView;
 		Button initButton;
 		BackgroundWorker backgroundWorker1;
@@ -369,6 +374,7 @@ namespace Alnolor.YandexFotki.WLW {
 			if (backgroundWorker1.IsBusy)
 				return;
 			initButton.Enabled = false;
+			_retries = 0;
 			backgroundWorker1.RunWorkerAsync ();
 		}
 
@@ -378,7 +384,7 @@ namespace Alnolor.YandexFotki.WLW {
 		/// </summary>
 		void CompletedPhotos (object sender, RunWorkerCompletedEventArgs e) {
 			var we = e.Error as WebException;
-			if (we != null)
+			if (we != null && _retries++ < 2)
 				switch (we.Status) {
 					case WebExceptionStatus.ServerProtocolViolation:
 						// A retry after this call passes no argument, so it fetches high quality
@@ -430,6 +436,9 @@ namespace Alnolor.YandexFotki.WLW {
 				return key;
 			};
 			Action<Cursor> setCursor = cur => Cursor = cur;
+			// The sign-in boxes are read on the UI thread too.
+			Func<string, Control> getText = control => control.Text;
+			Func<bool> captchaShown = () => codePictureBox.Visible;
 
 			// A null argument means high quality; only the KeepAliveFailure retry passes false.
 			bool hq = Convert.ToBoolean (e.Argument ?? true);
@@ -441,11 +450,11 @@ namespace Alnolor.YandexFotki.WLW {
 				// shown, then a fresh Auth. The captcha id and code are passed only while the
 				// captcha is visible.
 				var cookies = _lastCookies = _lastCookies ?? (
-					password.Text == fakePass ?
+					(string)Invoke (getText, password) == fakePass ?
 						Service.GetYaCookies () :
-						service.Auth (username.Text, password.Text, true,
-							codePictureBox.Visible ? _lastIdKey : null,
-							codePictureBox.Visible ? codeTextBox.Text : null
+						service.Auth ((string)Invoke (getText, username), (string)Invoke (getText, password), true,
+							(bool)Invoke (captchaShown) ? _lastIdKey : null,
+							(bool)Invoke (captchaShown) ? (string)Invoke (getText, codeTextBox) : null
 						));
 				var elist = service.GetAlbumsWithPhotos (cookies, hq);
 				Invoke (setCodePictureVisibility, false);
@@ -483,7 +492,7 @@ namespace Alnolor.YandexFotki.WLW {
 					}
 				}
 			} catch (YandexSecurityException ys) {
-				codePictureBox.ImageLocation = ys.Captcha;
+				Invoke (new MethodInvoker (() => codePictureBox.ImageLocation = ys.Captcha));
 				Invoke (setCodePictureVisibility, true);
 				_lastIdKey = ys.IdKey;
 				_lastCookies = null;

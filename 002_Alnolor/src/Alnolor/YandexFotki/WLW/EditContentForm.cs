@@ -13,7 +13,8 @@ namespace Alnolor.YandexFotki.WLW
             InitializeComponent();
             // The icon stays as the preview until the first download succeeds; failed downloads
             // leave the image unchanged.
-            this.photoBox.Image = Helpers.GetCenteredImage(new Bitmap(this.GetType(), "fotki.ico"), this.photoBox.Size);
+            using (Bitmap icon = new Bitmap(this.GetType(), "fotki.ico"))
+                this.photoBox.Image = Helpers.GetCenteredImage(icon, this.photoBox.Size);
 
             foreach (PhotoSize.Sizes eSize in Enum.GetValues(typeof(PhotoSize.Sizes)))
             {
@@ -58,9 +59,11 @@ namespace Alnolor.YandexFotki.WLW
                 {
                     byte[] data = e1.Result;
 
+                    // The preview is a copy, as an image read from a stream needs that stream open.
                     Helpers.ProcessAsStream(data, mem =>
                     {
-                        this.photoBox.Image = Image.FromStream(mem);
+                        using (Image image = Image.FromStream(mem))
+                            this.photoBox.Image = new Bitmap(image);
                     });
                 }
 

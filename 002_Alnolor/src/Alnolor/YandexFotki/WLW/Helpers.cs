@@ -57,7 +57,7 @@ namespace Alnolor.YandexFotki.WLW
 						CachePolicy = new RequestCachePolicy (RequestCacheLevel.CacheOnly),
 					})
 					wc.DownloadData (photo.Url).ProcessAsStream (
-						mem => size = Image.FromStream (mem).Size
+						mem => { using (var image = Image.FromStream (mem)) size = image.Size; }
 					);
 			} catch (WebException) {
 				// so what
