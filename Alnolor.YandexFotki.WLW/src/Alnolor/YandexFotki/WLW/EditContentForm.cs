@@ -57,10 +57,8 @@ namespace Alnolor.YandexFotki.WLW
             {
                 if (e1.Error == null)
                 {
-                    byte[] data = e1.Result;
-
                     // The preview is a copy, as an image read from a stream needs that stream open.
-                    Helpers.ProcessAsStream(data, mem =>
+                    Helpers.ProcessAsStream(e1.Result, mem =>
                     {
                         using (Image image = Image.FromStream(mem))
                             this.photoBox.Image = new Bitmap(image);
@@ -77,10 +75,7 @@ namespace Alnolor.YandexFotki.WLW
             // The radio buttons are named after the size values, so Find locates the stored size.
             // Checking it raises sizeRadio_CheckedChanged, which writes the same size back.
             foreach (Control c in this.sizesLayout.Controls.Find(info.Size.ToString(), false))
-            {
-                RadioButton rb = (RadioButton)c;
-                rb.Checked = true;
-            }
+                ((RadioButton)c).Checked = true;
         }
     }
 }
